@@ -20,7 +20,7 @@ public class GameManifestTester : MonoBehaviour
         public PlatformInfo mac;
     }
 
-    private const string GameManifestUrl = "https://downloads.launcherhost.example/game/manifest.json";
+    public string GameManifestUrl = "https://downloads.launcherhost.example/game/manifest.json";
 
     void Start()
     {

@@ -22,7 +22,7 @@ public class GameZipDownloadTester : MonoBehaviour
         public PlatformInfo mac;
     }
 
-    private const string GameManifestUrl = "https://downloads.launcherhost.example/game/manifest.json";
+    public string GameManifestUrl = "https://downloads.launcherhost.example/game/manifest.json";
 
     void Start()
     {
