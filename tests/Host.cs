@@ -36,6 +36,7 @@ public sealed class Host : IDisposable
     }
 
     public string MelvaTro => Path.Combine(Data, "MelvaTro");
+    public bool Quit { get; private set; }
 
     public static int FreePort()
     {
@@ -110,8 +111,6 @@ public sealed class Host : IDisposable
         }
         return log.ToString();
     }
-
-    public bool Quit { get; private set; }
 
     // Whether the exe at this path was started (its mark appears within a few seconds).
     public static bool Started(string exe)
