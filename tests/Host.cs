@@ -89,6 +89,7 @@ public sealed class Host : IDisposable
     public void Manifest(string path, string latest, string minAllowed, string zip, string sha256)
     {
         string url = zip == null ? "" : "\"url\": \"" + Url + zip + "\", ";
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Served, path)));
         File.WriteAllText(Path.Combine(Served, path), "{ \"latest\": \"" + latest + "\", \"minAllowed\": \"" + minAllowed
             + "\", \"win\": { " + url + "\"sha256\": \"" + sha256 + "\" } }");
     }

@@ -9,7 +9,6 @@ public class LauncherTests
     // The launcher as the example sets it up: its manifests on the host (launcher 1.0.0, no update), stand-in UI.
     private static LauncherController Launcher(Host host)
     {
-        Directory.CreateDirectory(Path.Combine(host.Served, "launcher"));
         host.Manifest("launcher/manifest.json", "1.0.0", "1.0.0", "launcher/MelvaTroLauncher-1.0.0.zip", "");
         return new LauncherController
         {

@@ -5,7 +5,6 @@ public class TesterTests
 {
     private static string Manifest(Host host, string sha256 = null)
     {
-        Directory.CreateDirectory(Path.Combine(host.Served, "game"));
         string sha = host.Zip("game/MelvaTro-1.0.4.zip", "MelvaTro/MelvaTro.exe");
         host.Manifest("game/manifest.json", "1.0.4", "1.0.2", "game/MelvaTro-1.0.4.zip", sha256 ?? sha);
         return host.Url + "game/manifest.json";
