@@ -116,6 +116,33 @@ public class LauncherTests
     }
 
     // -------------------------
+    // Offline
+    // -------------------------
+    private static void Offline(LauncherController launcher)
+    {
+        string down = "http://127.0.0.1:" + Host.FreePort();
+        launcher.launcherManifestUrl = down + "/launcher/manifest.json";
+        launcher.gameManifestUrl = down + "/online/manifest.json";
+    }
+
+    [Fact]
+    public void InstalledGamePlaysOffline()
+    {
+        using Host host = new Host();
+        Game(host, "1.0.4");
+        host.Play(Launcher(host));
+
+        LauncherController launcher = Launcher(host);
+        Offline(launcher);
+        host.Play(launcher);
+
+        Assert.True(launcher.playButton.interactable);
+        launcher.playButton.onClick.Invoke();
+        Assert.True(Scene.Run());
+        Assert.True(Host.Started(Path.Combine(GameDir(host), "1.0.4", "MelvaTroOnline.exe")));
+    }
+
+    // -------------------------
     // Failures leave Play disabled
     // -------------------------
     [Theory]
@@ -131,7 +158,7 @@ public class LauncherTests
         host.Manifest("online/manifest.json", "1.0.4", "1.0.0", zip, broken == "sha256" ? new string('0', 64) : sha);
         LauncherController launcher = Launcher(host);
         if (broken == "server")
-            launcher.launcherManifestUrl = "http://127.0.0.1:" + Host.FreePort() + "/launcher/manifest.json";
+            Offline(launcher);
 
         host.Play(launcher);
 

@@ -60,6 +60,7 @@ public class TesterTests
 
         Assert.Contains("SHA256 MISMATCH", log);
         Assert.DoesNotContain("SHA256 OK", log);
+        Assert.False(File.Exists(Path.Combine(host.MelvaTro, "Downloads", "MelvaTro-1.0.4.zip")));
     }
 
     // -------------------------

@@ -110,6 +110,7 @@ public class GameZipDownloadTester : MonoBehaviour
         if (!string.IsNullOrEmpty(expectedSha) && actualSha != expectedSha)
         {
             Debug.LogError("[DL] SHA256 MISMATCH! (Do NOT extract/use this file)");
+            File.Delete(zipPath);
             yield break;
         }
 

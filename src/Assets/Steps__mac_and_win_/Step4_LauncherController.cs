@@ -91,9 +91,7 @@ public class LauncherController : MonoBehaviour
         GameManifest launcherMf = null;
         {
             yield return FetchManifest(launcherManifestUrl, (m) => launcherMf = m);
-            if (launcherMf == null) yield break;
-
-            if (!IsVersionAtLeast(launcherVersion, launcherMf.latest))
+            if (launcherMf != null && !IsVersionAtLeast(launcherVersion, launcherMf.latest))
             {
                 // Launcher update needed
                 yield return SelfUpdateLauncher(launcherMf);
@@ -109,7 +107,13 @@ public class LauncherController : MonoBehaviour
 
         GameManifest manifest = null;
         yield return FetchManifest(gameManifestUrl, (m) => manifest = m);
-        if (manifest == null) yield break;
+        if (manifest == null)
+        {
+            // Offline allowed: play the installed version, if any
+            string offline = ReadInstalledVersion();
+            if (IsInstalledAndValid(offline, offline)) EnablePlay(offline);
+            yield break;
+        }
 
         string installed = ReadInstalledVersion();
 
