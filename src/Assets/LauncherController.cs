@@ -83,7 +83,7 @@ public class LauncherController : MonoBehaviour
         Directory.CreateDirectory(LauncherDir);
 
         // -------------------------
-        // Step A: See if launcher itself needs an update
+        // See if launcher itself needs an update
         // -------------------------
         SetStatus("Checking launcher updates...");
         SetProgress(0f);
@@ -100,7 +100,7 @@ public class LauncherController : MonoBehaviour
         }
 
         // -------------------------
-        // Step B: Fetch game manifest + ensure game installed/valid
+        // Fetch game manifest + ensure game installed/valid
         // -------------------------
         SetStatus("Checking for updates...");
         SetProgress(0f);
@@ -231,7 +231,7 @@ public class LauncherController : MonoBehaviour
             }
         }
 
-        // 3) Install to TEMP then copy (reuse your safe approach)
+        // 3) Install to TEMP then copy
         SetStatus("Installing launcher update...");
         SetProgress(0.97f);
 
@@ -339,7 +339,7 @@ public class LauncherController : MonoBehaviour
             }
         }
 
-        // 3) Install to TEMP then copy (your safe approach)
+        // 3) Install to TEMP then copy
         SetStatus("Installing...");
         SetProgress(0.97f);
 
@@ -566,7 +566,7 @@ public class LauncherController : MonoBehaviour
     }
 
     // -------------------------
-    // Zip helpers (same as your approach)
+    // Zip helpers
     // -------------------------
     private static void ExtractZipSafe(string zipPath, string destDir)
     {
