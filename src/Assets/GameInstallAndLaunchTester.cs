@@ -17,7 +17,7 @@ public class GameInstallAndLaunchTester : MonoBehaviour
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "MelvaTro",
                 "Downloads",
-                "MelvaTro-1.0.4.zip"
+                "MelvaTro-" + GameVersion + ".zip"
             );
 
             if (!File.Exists(zipPath))
